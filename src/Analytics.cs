@@ -79,9 +79,9 @@ namespace HTTP2GA
                 Random User = new Random((Guid.NewGuid()).GetHashCode());
                 strUtmcc.Append("." + User.Next(0, 2000000000));
                 //UTMCC上次造訪時間
-                IFormatProvider culture = new CultureInfo(s_utmul);
-                // Epoch reference for the cookie timestamps; the fixed digits parse the same under
-                // any culture.
+                IFormatProvider culture = CultureInfo.InvariantCulture;
+                // Epoch reference for the cookie timestamps; parsed in the invariant culture, as the
+                // user's calendar may not be Gregorian.
                 DateTime dt1 = DateTime.ParseExact("19700101000000", "yyyyMMddHHmmss", culture);
                 DateTime dt2 = DateTime.Now;
                 TimeSpan ts1 = new TimeSpan(dt1.Ticks);
@@ -150,8 +150,8 @@ namespace HTTP2GA
 
             for (int i = s_utmhn.Length - 1; i >= 0; i--)
             {   
-                // Going through the string and back through int.Parse only yields the byte value
-                // itself.
+                // Going through the string and back through int.Parse only yields the character
+                // code itself.
                 tmp = "" + charCodeAt(i, s_utmhn);
                 c = int.Parse(tmp);
                 hash = ((int)Math.Pow(2, 6) * hash & 0xfffffff) + c + (c << 14);
@@ -166,12 +166,10 @@ namespace HTTP2GA
         }
 
         //在一個字串裡                            
-        public byte charCodeAt(int n, String str)
+        public int charCodeAt(int n, String str)
         {
-            // Indexes the UTF-8 bytes by character position, so the two agree only while every
-            // earlier character is one byte.
-            byte[] buf = Encoding.UTF8.GetBytes(str);
-            return buf[n];
+            // The UTF-16 code of the character at n, as JavaScript's charCodeAt gives it.
+            return str[n];
         }
 
         //產生GA user的資料
@@ -215,7 +213,7 @@ namespace HTTP2GA
                 Random User = new Random((Guid.NewGuid()).GetHashCode());
                 strUtmcc.Append("." + User.Next(0, 2000000000));
                 //UTMCC上次造訪時間
-                IFormatProvider culture = new CultureInfo(s_utmul);
+                IFormatProvider culture = CultureInfo.InvariantCulture;
                 DateTime dt1 = DateTime.ParseExact("19700101000000", "yyyyMMddHHmmss", culture);
                 DateTime dt2 = DateTime.Now;
                 TimeSpan ts1 = new TimeSpan(dt1.Ticks);

@@ -66,7 +66,7 @@ namespace HTTP2GA
                         AppName = "First Time Launch";
                         break;
                 }
-                strUrl.Append("&utme=8(" + type + "!" + s_utme + ")9(" + type + "!" + AppName + ")");
+                strUrl.Append("&utme=8(" + type + "!" + s_utme + ")9(" + type + "!" + Uri.EscapeDataString(AppName) + ")");
                 s_utmul = CultureInfo.CurrentCulture.ToString(); //語系
                 strUrl.Append("&utmul=" + s_utmul);
                 strUrl.Append("&utmr=" + s_utmr);
@@ -83,7 +83,7 @@ namespace HTTP2GA
                 // Epoch reference for the cookie timestamps; parsed in the invariant culture, as the
                 // user's calendar may not be Gregorian.
                 DateTime dt1 = DateTime.ParseExact("19700101000000", "yyyyMMddHHmmss", culture);
-                DateTime dt2 = DateTime.Now;
+                DateTime dt2 = DateTime.UtcNow;
                 TimeSpan ts1 = new TimeSpan(dt1.Ticks);
                 TimeSpan ts2 = new TimeSpan(dt2.Ticks);
                 // Duration() makes the span positive, so the three visit times are whole seconds
@@ -199,7 +199,7 @@ namespace HTTP2GA
                 strUrl.Append("&utmhn=" + s_utmhn);
                 // Level 1 and Level 2 become the object and type of custom variable slots 8 and 9,
                 // both tagged with key.
-                strUrl.Append("&utme=8(" + key + "!" + Level_1_Name + ")9(" + key + "!" + Level_2_Name + ")");
+                strUrl.Append("&utme=8(" + key + "!" + Uri.EscapeDataString(Level_1_Name) + ")9(" + key + "!" + Level_2_Name + ")");
                 s_utmul = CultureInfo.CurrentCulture.ToString(); //語系
                 strUrl.Append("&utmul=" + s_utmul);
                 strUrl.Append("&utmr=0");
@@ -215,7 +215,7 @@ namespace HTTP2GA
                 //UTMCC上次造訪時間
                 IFormatProvider culture = CultureInfo.InvariantCulture;
                 DateTime dt1 = DateTime.ParseExact("19700101000000", "yyyyMMddHHmmss", culture);
-                DateTime dt2 = DateTime.Now;
+                DateTime dt2 = DateTime.UtcNow;
                 TimeSpan ts1 = new TimeSpan(dt1.Ticks);
                 TimeSpan ts2 = new TimeSpan(dt2.Ticks);
                 TimeSpan ts = ts2.Subtract(ts1).Duration();
@@ -236,12 +236,12 @@ namespace HTTP2GA
                 // without URL encoding.
                 strUtmcc.Append("." + Level_3_UserDefineName);                strUtmcc.Append(";&utmu=q~");
 
-                strUrl.Append(String.Format(strUtmcc.ToString()));
+                strUrl.Append(strUtmcc.ToString());
 
                 //發送ga-Http-Request，並取得response
                 try
                 {
-                    HttpWebRequest _WebRequest = (HttpWebRequest)WebRequest.Create(String.Format(strUrl.ToString()));
+                    HttpWebRequest _WebRequest = (HttpWebRequest)WebRequest.Create(strUrl.ToString());
                     // One-second limit; a slow service raises an exception that is logged, and the
                     // program continues.
                     _WebRequest.Timeout = 1000;

@@ -18,7 +18,8 @@ namespace HTTP2GA.Tests
         [Fact]
         public void ProgramSendsOneHitForThreeArguments()
         {
-            string user = Guid.NewGuid().ToString("N");
+            // A user GUID in its usual braced form.
+            string user = Guid.NewGuid().ToString("B");
             var (code, _) = Run(collector.Url, "A", "B", user);
             Assert.Equal(0, code);
             string hit = collector.Hit("." + user);
@@ -99,7 +100,7 @@ namespace HTTP2GA.Tests
             return collector.Hit("utmac=" + account + "&");
         }
 
-        static long SecondsSince1970() => (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds;
+        static long SecondsSince1970() => (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
 
         // Runs the program as its own process, with http_proxy set to proxy.
         static (int, string) Run(string proxy, params string[] args)

@@ -202,8 +202,8 @@ namespace HTTP2GA
                 strUrl.Append("&utme=8(" + key + "!" + Uri.EscapeDataString(Level_1_Name) + ")9(" + key + "!" + Level_2_Name + ")");
                 s_utmul = CultureInfo.CurrentCulture.ToString(); //語系
                 strUrl.Append("&utmul=" + s_utmul);
-                strUrl.Append("&utmr=0");
-                strUrl.Append("&utmp=/");
+                strUrl.Append("&utmr=" + s_utmr);
+                strUrl.Append("&utmp=" + s_utmp);
                 strUrl.Append("&utmac=" + s_utmac);
 
                 c_domain_hash = domainhash();

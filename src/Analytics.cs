@@ -143,17 +143,13 @@ namespace HTTP2GA
         //ex:i = c_domain_hash(APP name)
         public String domainhash()
         {
-            String tmp;
             int c;
             int hash = 0;
             int g = 0;
 
             for (int i = s_utmhn.Length - 1; i >= 0; i--)
             {   
-                // Going through the string and back through int.Parse only yields the character
-                // code itself.
-                tmp = "" + charCodeAt(i, s_utmhn);
-                c = int.Parse(tmp);
+                c = charCodeAt(i, s_utmhn);
                 hash = ((int)Math.Pow(2, 6) * hash & 0xfffffff) + c + (c << 14);
 
                 g = hash & 0xfe00000;

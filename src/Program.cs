@@ -11,7 +11,7 @@ namespace HTTP2GA
            String GAacc = "UA-XXXXXXXX-X";
            // Exactly three arguments are needed; with any other count nothing is sent and the
            // program exits silently.
-           if(Convert.ToInt16(args.Length)==3) ga.ALUGAReport(args[0],args[1],args[2], 1, host, GAacc);
+           if(args.Length==3) ga.ALUGAReport(args[0],args[1],args[2], 1, host, GAacc);
         }
     }
 }

@@ -117,12 +117,12 @@ namespace HTTP2GA
                 strUtmcc.Append("." + s_pos + ";");
                 strUtmcc.Append("&utmu=q~");
 
-                strUrl.Append(String.Format(strUtmcc.ToString()));
+                strUrl.Append(strUtmcc.ToString());
                 try
                 {
                     //設定request
                     using (var Client = new HttpClient())
-                    using (var request = new HttpRequestMessage(HttpMethod.Get, String.Format(strUrl.ToString())))
+                    using (var request = new HttpRequestMessage(HttpMethod.Get, strUrl.ToString()))
                     //發送Request
                     await Client.SendAsync(request);
                 }
